@@ -68,7 +68,7 @@ namespace RainbowPotions {
                 if (_wasRainbow || want != _color) {
                     _color = want;
                     // Applied only on a change, while rainbow mode applies every frame.
-                    _handle!.Apply(_color, importantOnly: true);
+                    _handle!.Apply(_color, particles: true);
                     _wasRainbow = false;
                 }
             }
