@@ -10,7 +10,6 @@ using Photon.Pun;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
-using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: TestCollectionOrderer("RainbowPotions.Tests.LoadFirst", "RainbowPotions.Tests")]
@@ -35,17 +34,21 @@ internal static class Host
         get
         {
             if (_plugin != null) return _plugin;
-            if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
+            // A player's edits from an earlier start: one in range, one above it.
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, "[Host]\nPotions Per Map = 7\nHeal Percent = 150\n");
             // The two upgrade mods are installed beside it; LobbyWarden stays off unless a test turns it on.
             LobbyWarden.Extras.Enabled = false;
             Assembly.Load("SharedUpgradesPlus");
             GameHost.Boot();
             _plugin = Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "RainbowPotions.dll")).Single();
+            foreach (ConfigDefinition def in Config.Keys) AtStart[def.Key] = Config[def].BoxedValue;
             Engine.Frame();
             return _plugin;
         }
     }
 
+    internal static readonly Dictionary<string, object> AtStart = new Dictionary<string, object>();
     internal static ConfigFile Config => Plugin.Config;
 
     internal static void Set(string section, string key, object value) => Config[new ConfigDefinition(section, key)].BoxedValue = value;
