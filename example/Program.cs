@@ -20,20 +20,24 @@ Console.WriteLine($"Potions on the map: {UnityEngine.Object.FindObjectsByType<Va
 ValuableSmallPotion potion = UnityEngine.Object.FindObjectsByType<ValuableSmallPotion>(FindObjectsSortMode.None)[0];
 PhysGrabber.instance.Grab(potion.GetComponent<PhysGrabObject>());
 potion.transform.position = me.transform.position + new Vector3(0.3f, 1.2f, 0.3f);
-Engine.Run(6f);
+Engine.Run(8f);
 
-// Break it against the player.
+// Break it against the player, who is hurt from earlier in the level.
+me.playerHealth.Hurt(60);
 potion.GetComponent<PhysGrabObjectImpactDetector>().ImpactPlayer(me);
 PhysGrabber.instance.Release();
 Engine.Run(4f);
 Console.WriteLine($"Health {me.playerHealth.health}/{me.playerHealth.maxHealth}, camera upgrade effects {CameraGlitch.Instance.Upgrades}");
 
-// Open the menu with the menu key, switch the hints off with a click, and close it again.
-Input.PressKey(KeyCode.F3);
-Engine.Frame();
-Rect? hints = GUIHost.Find("Hints");
-if (hints.HasValue) GUIHost.Click(hints.Value.center);
-Engine.Frame();
-Input.PressKey(KeyCode.F3);
-Engine.Run(8f);
+// Open the menu with the menu key, turn "Potions on every map" off with a click and close it; the added potions
+// go. Then turn it back on the same way, so the next start finds the settings as they were.
+for (int i = 0; i < 2; i++)
+{
+    Input.PressKey(KeyCode.F3);
+    Engine.Run(0.5f);
+    GUIHost.Click("Potions on every map");
+    Engine.Run(0.5f);
+    Input.PressKey(KeyCode.F3);
+    Engine.Run(2f);
+}
 Console.WriteLine("Config file: " + Path.Combine(Environment.CurrentDirectory, "BepInEx", "config", "Sytelin.RainbowPotions.cfg"));

@@ -143,17 +143,32 @@ public class CameraGlitch : MonoBehaviour
     public int Upgrades, Heals;
     private void Awake() => Instance = this;
 
+    private float _healStart, _healEnd;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayShortHeal() => PlayHeal();
+    public void PlayShortHeal() => PlayHeal(1f);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayLongHeal() => PlayHeal();
+    public void PlayLongHeal() => PlayHeal(2f);
     public void PlayUpgrade() => Upgrades++;
 
-    // Each heal starts the green overlay anew.
-    private void PlayHeal()
+    // Each heal starts the green overlay anew; it is redrawn every frame while it fades out.
+    private void PlayHeal(float seconds)
     {
         Heals++;
-        foreach (Graphic g in ActiveParent.GetComponentsInChildren<Graphic>(true)) g.color = new Color(0.2f, 1f, 0.3f, 0.5f);
+        _healStart = Time.time;
+        _healEnd = Time.time + seconds;
+        DrawHeal();
+    }
+
+    private void Update()
+    {
+        if (Time.time < _healEnd) DrawHeal();
+    }
+
+    private void DrawHeal()
+    {
+        float alpha = 0.5f * (_healEnd - Time.time) / (_healEnd - _healStart);
+        foreach (Graphic g in ActiveParent.GetComponentsInChildren<Graphic>(true)) g.color = new Color(0.2f, 1f, 0.3f, alpha);
     }
 }
 

@@ -138,6 +138,8 @@ namespace Photon.Pun
         // Host side: every event raised and every RPC sent, in order.
         public static readonly List<SentEvent> Sent = new List<SentEvent>();
         public static readonly List<SentRpc> Rpcs = new List<SentRpc>();
+        // Host side: the view ids of objects destroyed across the network, in order.
+        public static readonly List<int> Destroyed = new List<int>();
 
         // Host side: the local client joins a new room with these players; the lowest actor number is master.
         public static Room JoinRoom(int localActor, params int[] otherActors)
@@ -185,6 +187,8 @@ namespace Photon.Pun
 
         public static void Destroy(GameObject targetGo)
         {
+            PhotonView view = targetGo != null ? targetGo.GetComponent<PhotonView>() : null;
+            if (view != null) Destroyed.Add(view.ViewID);
             UnityEngine.Object.Destroy(targetGo);
         }
 
