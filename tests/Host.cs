@@ -20,7 +20,7 @@ namespace RainbowPotions.Tests;
 public class LoadFirst : ITestCollectionOrderer
 {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
-        => collections.OrderBy(c => c.DisplayName.Contains(nameof(LoadTests)) ? 0 : 1);
+        => collections.OrderBy(c => c.DisplayName.Contains(nameof(LoadTests)) ? 0 : c.DisplayName.Contains(nameof(MenuLegacyInputOffTests)) ? 2 : 1);
 }
 
 /// <summary>The game with the plug-in loaded once through the loader, as the game starts it.</summary>

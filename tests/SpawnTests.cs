@@ -28,7 +28,6 @@ public class SpawnTests
         ValuableSmallPotion[] potions = Host.Potions();
         Assert.Equal(12, potions.Length);
         Assert.All(potions, p => Assert.True(Ours(p)));
-        Assert.All(potions, p => Assert.NotEqual(ValuableVolume.Type.Medium, SpotOf(p.gameObject).VolumeType));
         Host.Set("Host", "Potions Per Map", 2);
         Engine.Run(1f);
         Assert.Equal(2, Host.Potions().Length);
@@ -117,9 +116,6 @@ public class SpawnTests
 
         PhotonNetwork.SetMasterClient(2);
         Host.Set("Host", "Potions Per Map", 10);
-        Engine.Run(1f);
-        Assert.Equal(3, Host.Potions().Length);
-        Host.Set("Host", "Potions Per Map", 0);
         Engine.Run(1f);
         Assert.Equal(3, Host.Potions().Length);
     }

@@ -24,7 +24,11 @@ public static class GameHost
         "Item Upgrade Player Grab Range"
     };
 
-    public static Level MainMenu, Wizard, Manor;
+    private static Level _mainMenu, _wizard, _manor;
+    // The run's levels are assets: they exist before any run boots.
+    public static Level MainMenu { get { MakePrefabs(); return _mainMenu; } }
+    public static Level Wizard { get { MakePrefabs(); return _wizard; } }
+    public static Level Manor { get { MakePrefabs(); return _manor; } }
     private static readonly Color Green = new Color(0.25f, 0.95f, 0.35f, 0.8f);
 
     /// <summary>A fresh scene with the game's managers and the run's levels, at the main menu.</summary>
@@ -108,8 +112,8 @@ public static class GameHost
 
     private static void MakePrefabs()
     {
-        if (MainMenu != null) return;
-        MainMenu = new Level { NarrativeName = "Main Menu" };
+        if (_mainMenu != null) return;
+        _mainMenu = new Level { NarrativeName = "Main Menu" };
         LevelValuables wizard = new LevelValuables(), manor = new LevelValuables();
         wizard.tiny.Add(Valuable(PotionPath, true, 0.2f));
         foreach ((string name, float size, List<PrefabRef> a, List<PrefabRef> b) in new[]
@@ -123,8 +127,8 @@ public static class GameHost
             a.Add(r);
             b.Add(r);
         }
-        Wizard = new Level { NarrativeName = "Wizard", ValuablePresets = { wizard } };
-        Manor = new Level { NarrativeName = "Manor", ValuablePresets = { manor } };
+        _wizard = new Level { NarrativeName = "Wizard", ValuablePresets = { wizard } };
+        _manor = new Level { NarrativeName = "Manor", ValuablePresets = { manor } };
     }
 
     private static PrefabRef Valuable(string path, bool potion, float size)

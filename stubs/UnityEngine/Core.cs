@@ -116,7 +116,6 @@ namespace UnityEngine
         internal void Attach(Component c)
         {
             c.gameObject = this;
-            c.name = name;
             _components.Add(c);
             Scene.Components.Add(c);
         }
@@ -167,6 +166,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public new string name { get => gameObject.name; set => gameObject.name = value; }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
