@@ -17,7 +17,7 @@ public class BreakTests
         PlayerAvatar me = Host.Level();
         Host.Set("Host", "Upgrade Amount", 2);
         ValuableSmallPotion potion = Brk.Spawn(new Vector3(0.5f, 1f, 0f));
-        Engine.Run(0.3f);
+        Engine.Run(0.5f);
         float hue = Brk.Hue(potion.GetComponent<Light>().color);
         int from = Host.LogCount;
         potion.GetComponent<PhysGrabObjectImpactDetector>().ImpactPlayer(me);
@@ -49,15 +49,16 @@ public class BreakTests
     {
         PlayerAvatar me = Host.Level();
         me.transform.position = new Vector3(100f, 0f, 0f);
-        me.playerHealth.health = 1;
+        (me.playerHealth.health, me.playerHealth.maxHealth) = (1, 200);
         Host.Set("Host", "Heal Percent", 100);
         // Broken before the potion is ever tinted: the cloud is green until matched to the break.
         ValuableSmallPotion potion = Brk.Break(new Vector3(101f, 1f, 0f));
         Engine.Run(0.5f);
         int kind = Assert.Single(Brk.Levels("local")).Key;
         Assert.Equal(Brk.Hue(Brk.Shop(kind)), Brk.Hue(potion.healAura.GetComponentInChildren<ParticleSystem>().main.startColor.color), 2);
-        Engine.Run(2f);
-        Assert.Equal(100, me.playerHealth.health);
+        // 200 takes 20 ticks of 10: only a cloud ticking every 0.2 s for long enough hands it all out.
+        Engine.Run(4.5f);
+        Assert.Equal(200, me.playerHealth.health);
     }
 
     [Fact]
@@ -66,10 +67,12 @@ public class BreakTests
         PlayerAvatar me = Host.Level();
         Host.Set("Host", "Heal Percent", 25);
         me.playerHealth.maxHealth = 120;
-        GameHost.AddPlayer("near", new Vector3(5.5f, 0f, 0f), false, 2).playerHealth.maxHealth = 110;
+        GameHost.AddPlayer("near", new Vector3(5.5f, 0f, 0f), false, 2).playerHealth.maxHealth = 105;
         GameHost.AddPlayer("down", new Vector3(1f, 0f, 1f), false, 3).isDisabled = true;
         GameHost.AddPlayer("far", new Vector3(7f, 0f, 0f), false, 4);
-        Assert.Equal(30 + 28, Brk.Break(new Vector3(1f, 1f, 0f)).healthPool);
+        // 25 % of 120, and of 105 rounded up for "near", inside the 4 m ring plus a metre.
+        Assert.Equal(30 + 27, Brk.Break(new Vector3(1f, 1f, 0f)).healthPool);
+        // The holder, hit far from everyone, still adds a share.
         Assert.Equal(30, Brk.Break(new Vector3(30f, 1f, 0f), hold: true).healthPool);
         Host.Set("Host", "Heal Enabled", false);
         Assert.Equal(0, Brk.Break(new Vector3(1f, 1f, 0f)).healthPool);
@@ -89,7 +92,7 @@ public class BreakTests
     [Fact]
     public void InMultiplayerTheGrantGoesByRpcToAllAndTheEffectToTheOthers()
     {
-        Host.Level(multiplayer: true);
+        PlayerAvatar me = Host.Level(multiplayer: true);
         int rpcs = PhotonNetwork.Rpcs.Count, sent = PhotonNetwork.Sent.Count;
         Brk.Break(new Vector3(0.5f, 1f, 0f));
         int kind = Assert.Single(Brk.Levels("local")).Key;
@@ -98,7 +101,7 @@ public class BreakTests
         Assert.Equal(new object[] { "local", GameHost.UpgradeNames[kind], 1 }, rpc.Args);
         SentEvent ev = Assert.Single(PhotonNetwork.Sent.Skip(sent));
         Assert.Equal(ReceiverGroup.Others, ev.Receivers);
-        Assert.Equal(new object[] { 1001, kind, 1 }, ev.Content);
+        Assert.Equal(new object[] { me.GetComponent<PhotonView>().ViewID, kind, 1 }, ev.Content);
     }
 
     [Fact]
@@ -107,9 +110,11 @@ public class BreakTests
         Host.Level(multiplayer: true);
         PlayerAvatar other = GameHost.AddPlayer("other", new Vector3(5f, 0f, 0f), false, 2);
         PhotonNetwork.SetMasterClient(2);
+        // Two upgrades of type 3 for the other player: sent by actor 1, then by the master.
+        object[] data = { other.GetComponent<PhotonView>().ViewID, 3, 2 };
         foreach (int sender in new[] { 1, 2 })
         {
-            PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 147, Sender = sender, CustomData = new object[] { 2001, 3, 2 } });
+            PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 147, Sender = sender, CustomData = data });
             Engine.Run(1f);
         }
         Assert.Equal(new[] { Brk.Shop(3), Brk.Shop(3) }, other.playerHealth.Flashes);
@@ -130,7 +135,7 @@ public class BreakTests
         me.transform.position = new Vector3(300f, 0f, 0f);
         CameraGlitch.Instance.PlayShortHeal();
         Engine.Frame();
-        Assert.All(Overlay(), c => Assert.Equal(new Color(0.2f, 1f, 0.3f).r, c.r, 3));
+        Assert.All(Overlay(), c => Assert.Equal(Brk.Hue(new Color(0.2f, 1f, 0.3f)), Brk.Hue(c), 3));
     }
 
     private static IEnumerable<Color> Overlay() => CameraGlitch.Instance.ActiveParent.GetComponentsInChildren<Graphic>(true).Select(g => g.color);

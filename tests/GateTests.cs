@@ -40,12 +40,14 @@ public class GateTests
         foreach ((int stamp, bool active) in new[] { (1, false), (2, true) })
         {
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [Stamp] = stamp });
+            // Only while active is a lying potion tinted, and the cloud of one broken at once.
             ValuableSmallPotion lying = Brk.Spawn(new Vector3(510f, 0f, stamp));
             ValuableSmallPotion broken = Brk.Break(new Vector3(500.5f, 1f, stamp));
             Engine.Run(0.5f);
             Assert.Equal(active, lying.GetComponent<Light>().color != green);
             Assert.Equal(active, broken.healAura.GetComponentInChildren<ParticleSystem>().main.startColor.color != green);
         }
+        // The master grants, never a client.
         Assert.Empty(Brk.Levels("local"));
     }
 
@@ -78,6 +80,7 @@ public class GateTests
         // The mate's own 2 beat the 3 that potions gave.
         StatsManager.instance.dictionaryOfDictionaries[key]["mate"] = 2;
         Assert.Equal(2, SnapshotService.SnapshotTeamMaxLevels("joiner")[key]);
+        // At the main menu the record of potion grants is cleared.
         RunManager.instance.levelCurrent = GameHost.MainMenu;
         Engine.Frame();
         Assert.Equal(3, SnapshotService.SnapshotTeamMaxLevels("joiner")[key]);
@@ -87,6 +90,7 @@ public class GateTests
     public void WhenLobbyWardenReturnsFalseOrThrowsTheGamesCommandGrants()
     {
         Host.Level();
+        // Off, LobbyWarden returns false; on, it throws: either way the game's command grants.
         int grants = Warden.Grants.Count, from = Host.LogCount;
         Brk.Break(new Vector3(0.5f, 1f, 0f));
         Assert.Equal(1, Brk.Sum("local"));

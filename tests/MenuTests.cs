@@ -20,7 +20,7 @@ public class MenuTests
         if (Shown) Press(KeyCode.F3);
     }
 
-    /// <summary>A key press, then a second: past both debounce windows.</summary>
+    /// <summary>A key press, then 1 s of frames: past both debounce windows.</summary>
     internal static void Press(KeyCode key)
     {
         Input.PressKey(key);

@@ -45,13 +45,16 @@ public class RainbowTests
     public void PicksPreferPotionsNobodyHolds()
     {
         Host.Level();
-        Host.Set("Host", "Rainbow Potions Per Map", 0);
-        Engine.Run(0.6f);
         ValuableSmallPotion[] all = Host.Potions();
-        foreach (ValuableSmallPotion p in all.Skip(1)) p.GetComponent<PhysGrabObject>().grabbed = true;
-        Host.Set("Host", "Rainbow Potions Per Map", 1);
-        Engine.Run(0.6f);
-        Assert.Equal(new[] { all[0] }, Cycling());
+        foreach (ValuableSmallPotion free in all.Take(2))
+        {
+            Host.Set("Host", "Rainbow Potions Per Map", 0);
+            Engine.Run(0.6f);
+            foreach (ValuableSmallPotion p in all) p.GetComponent<PhysGrabObject>().grabbed = p != free;
+            Host.Set("Host", "Rainbow Potions Per Map", 1);
+            Engine.Run(0.6f);
+            Assert.Equal(new[] { free }, Cycling());
+        }
     }
 
     [Fact]
