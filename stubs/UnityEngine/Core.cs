@@ -37,7 +37,6 @@ namespace UnityEngine
             => (T)Scene.Clone(original, position, rotation);
 
         public static void Destroy(Object obj) { if (obj) Scene.PendingDestroy.Add(obj); }
-        public static void DestroyImmediate(Object obj) => Scene.Kill(obj);
         public static void DontDestroyOnLoad(Object obj)
         {
             GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
@@ -57,12 +56,6 @@ namespace UnityEngine
                     if (g is T t && g && g.activeInHierarchy && g.inScene) found.Add(t);
             }
             return found.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsByType<T>(FindObjectsSortMode.None);
-            return all.Length > 0 ? all[0] : null;
         }
     }
 
@@ -211,7 +204,6 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine routine) => Scene.Coroutines.Remove(routine);
-        public void StopAllCoroutines() => Scene.Coroutines.RemoveAll(c => c.Owner == this);
     }
 
     public class Transform : Component, IEnumerable
