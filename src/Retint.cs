@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,23 +13,31 @@ namespace RainbowPotions {
             if (root == null) return;
             foreach (Graphic g in root.GetComponentsInChildren<Graphic>(true)) {
                 if (IsGreen(g.color)) g.color = Shift(g.color, target);
-                // Text colour can live on the material instead.
+                // Text colour can live on the material instead. The graphic gets its own copy
+                // first, so a material it shares with other graphics is left as it is.
                 Material? m = g.materialForRendering;
+                if (m != null && !GraphicCopies.Contains(m)) { g.material = m = new Material(m); GraphicCopies.Add(m); }
                 if (m != null) ShiftMaterialLive(m, target);
             }
             // Plain 2D renderers the same way.
             foreach (SpriteRenderer sr in root.GetComponentsInChildren<SpriteRenderer>(true))
                 if (IsGreen(sr.color)) sr.color = Shift(sr.color, target);
-            // Material colours for non-UI text and effects. .material instantiates an
-            // instance on first access.
+            // Material colours for non-UI text and effects, in every slot. .materials instantiates
+            // the renderer's own copies on first access, so only a renderer with green gets them.
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true)) {
                 // Sprites were recoloured above, and particle renderers are left out of this
                 // material pass.
                 if (r is SpriteRenderer || r is ParticleSystemRenderer) continue;
-                Material? m = r.material;
-                if (m != null) ShiftMaterialLive(m, target);
+                if (!Array.Exists(r.sharedMaterials, HasGreen)) continue;
+                foreach (Material m in r.materials) if (m != null) ShiftMaterialLive(m, target);
             }
         }
+
+        // The copies that graphics were given above.
+        private static readonly HashSet<Material> GraphicCopies = new();
+
+        private static bool HasGreen(Material? m) =>
+            m != null && Array.Exists(ColorProps, p => m.HasProperty(p) && IsGreen(m.GetColor(p)));
 
         // Colour properties the effects may use.
         internal static readonly string[] ColorProps = [

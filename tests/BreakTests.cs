@@ -126,10 +126,17 @@ public class BreakTests
         PlayerAvatar me = Host.Level();
         me.transform.position = new Vector3(200f, 0f, 0f);
         me.playerHealth.health = 50;
+        // The overlay draws with a green material that other graphics share; that one stays green.
+        Material shared = new Material(Shader.Find("UI/Default"));
+        shared.SetColor("_Color", new Color(0.2f, 1f, 0.3f));
+        Graphic[] graphics = CameraGlitch.Instance.ActiveParent.GetComponentsInChildren<Graphic>(true);
+        foreach (Graphic g in graphics) g.material = shared;
         Brk.Break(new Vector3(200.5f, 1f, 0f));
         int kind = Assert.Single(Brk.Levels("local")).Key;
         Engine.Run(0.5f);
         Assert.All(Overlay(), c => Assert.Equal(Brk.Hue(Brk.Shop(kind)), Brk.Hue(c), 2));
+        Assert.All(graphics, g => Assert.Equal(Brk.Hue(Brk.Shop(kind)), Brk.Hue(g.materialForRendering.GetColor("_Color")), 2));
+        Assert.Equal(new Color(0.2f, 1f, 0.3f), shared.GetColor("_Color"));
         // Once that is over, a heal far from any break looks as the game draws it.
         Engine.Run(4f);
         me.transform.position = new Vector3(300f, 0f, 0f);
