@@ -13,10 +13,10 @@ namespace RainbowPotions {
             if (root == null) return;
             foreach (Graphic g in root.GetComponentsInChildren<Graphic>(true)) {
                 if (IsGreen(g.color)) g.color = Shift(g.color, target);
-                // Text colour can live on the material instead. The graphic gets its own copy
-                // first, so a material it shares with other graphics is left as it is.
+                // Text colour can live on the material instead. A graphic with green gets its own
+                // copy first, so a material it shares with other graphics is left as it is.
                 Material? m = g.materialForRendering;
-                if (m != null && !GraphicCopies.Contains(m)) { g.material = m = new Material(m); GraphicCopies.Add(m); }
+                if (HasGreen(m) && !GraphicCopies.Contains(m!)) { g.material = m = new Material(m); GraphicCopies.Add(m); }
                 if (m != null) ShiftMaterialLive(m, target);
             }
             // Plain 2D renderers the same way.
