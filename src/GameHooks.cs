@@ -16,7 +16,7 @@ namespace RainbowPotions
         private static FieldInfo _dictOfDicts;
 
         // Runs once at load. Hooks into the upgrade mods that are installed.
-        internal static void Init(HarmonyLib.Harmony harmony)
+        internal static void Init(Harmony harmony)
         {
             _dictOfDicts = AccessTools.Field(typeof(StatsManager), "dictionaryOfDictionaries");
 
@@ -28,13 +28,13 @@ namespace RainbowPotions
             {
                 Type sups = AccessTools.TypeByName("SharedUpgradesPlus.Services.SnapshotService");
                 MethodInfo teamMax = sups != null
-                    ? AccessTools.Method(sups, "SnapshotTeamMaxLevels", null, null)
+                    ? AccessTools.Method(sups, "SnapshotTeamMaxLevels")
                     : null;
                 if (teamMax != null)
                 {
                     // It runs as a postfix, so it sees and rewrites the levels after the sharing
                     // mod has built them.
-                    harmony.Patch(teamMax, null, new HarmonyMethod(typeof(Compat), nameof(CalsatroTeamMaxPostfix)), null, null);
+                    harmony.Patch(teamMax, postfix: new HarmonyMethod(typeof(Compat), nameof(CalsatroTeamMaxPostfix)));
                     Plugin.Log.LogInfo("SharedUpgradesPlus found: potion upgrades are left out of its late-join team levels.");
                 }
             }
@@ -64,7 +64,7 @@ namespace RainbowPotions
                 if (t != null)
                 {
                     _lwUpgrade = AccessTools.Method(t, "Upgrade",
-                        new Type[] { typeof(PlayerAvatar), typeof(string), typeof(int), typeof(bool) }, null);
+                        new Type[] { typeof(PlayerAvatar), typeof(string), typeof(int), typeof(bool) });
                 }
             }
             catch
@@ -96,8 +96,7 @@ namespace RainbowPotions
                     object result = warden.Invoke(null, new object[] { player, upgradeName, amount, true });
                     // Only a returned true counts as done. False, a non-bool or an exception falls
                     // through to the game's command.
-                    bool powers = result is bool && (bool)result;
-                    if (powers) return;
+                    if (result is true) return;
                 }
                 catch (Exception ex)
                 {
@@ -230,8 +229,8 @@ namespace RainbowPotions
         }
 
         private static bool _newInitTried;
-        private static System.Reflection.PropertyInfo _keyboardCurrent;
-        private static System.Reflection.PropertyInfo _keyboardIndexer;
+        private static PropertyInfo _keyboardCurrent;
+        private static PropertyInfo _keyboardIndexer;
         private static Type _keyEnum;
 
         // All of this goes through reflection so the mod still loads when the New
@@ -253,12 +252,12 @@ namespace RainbowPotions
                         Plugin.Log.LogError("New Input System not found - the menu key cannot be detected.");
                         return false;
                     }
-                    _keyboardCurrent = keyboard.GetProperty("current", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                    _keyboardCurrent = keyboard.GetProperty("current", BindingFlags.Public | BindingFlags.Static);
                     _keyboardIndexer = keyboard.GetProperty("Item", new[] { _keyEnum });
                 }
 
                 if (_keyboardCurrent == null || _keyboardIndexer == null) return false;
-                object kb = _keyboardCurrent.GetValue(null, null);
+                object kb = _keyboardCurrent.GetValue(null);
                 if (kb == null) return false;
 
                 // Legacy KeyCode names differ from the new system's Key names for the
@@ -288,8 +287,8 @@ namespace RainbowPotions
                 if (keyControl == null) return false;
 
                 // .wasPressedThisFrame is a property on the InputControl base class
-                System.Reflection.PropertyInfo pressed = keyControl.GetType().GetProperty("wasPressedThisFrame");
-                return pressed != null && (bool)pressed.GetValue(keyControl, null);
+                PropertyInfo pressed = keyControl.GetType().GetProperty("wasPressedThisFrame");
+                return pressed != null && (bool)pressed.GetValue(keyControl);
             }
             catch
             {
@@ -518,14 +517,14 @@ namespace RainbowPotions
     [HarmonyPatch(typeof(ValuableSmallPotion), "PotionBreak")]
     internal static class PotionBreakPatch
     {
-        private static readonly System.Reflection.FieldInfo IsDisabled =
+        private static readonly FieldInfo IsDisabled =
             AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
-        private static readonly System.Reflection.FieldInfo MaxHealthField =
+        private static readonly FieldInfo MaxHealthField =
             AccessTools.Field(typeof(PlayerHealth), "maxHealth");
         // the last player who grabbed a held potion
-        private static readonly System.Reflection.FieldInfo LastGrabbing =
+        private static readonly FieldInfo LastGrabbing =
             AccessTools.Field(typeof(PhysGrabObject), "lastPlayerGrabbing");
-        private static readonly System.Reflection.FieldInfo AvatarScript =
+        private static readonly FieldInfo AvatarScript =
             AccessTools.Field(typeof(PlayerController), "playerAvatarScript");
 
         private static int MaxHealth(PlayerAvatar p)
@@ -781,8 +780,8 @@ namespace RainbowPotions
     internal static class AuraTinter
     {
         private struct Pending { public EnemyTickHealAura Aura; public float Since; }
-        private static readonly System.Collections.Generic.List<Pending> Waiting = new System.Collections.Generic.List<Pending>();
-        private static readonly System.Collections.Generic.HashSet<int> Seen = new System.Collections.Generic.HashSet<int>();
+        private static readonly List<Pending> Waiting = new List<Pending>();
+        private static readonly HashSet<int> Seen = new HashSet<int>();
         private static float _scanAt;
 
         private static void Scan()
@@ -790,7 +789,7 @@ namespace RainbowPotions
             if (Time.unscaledTime < _scanAt) return;
             _scanAt = Time.unscaledTime + 0.1f;
 
-            var alive = new System.Collections.Generic.HashSet<int>();
+            var alive = new HashSet<int>();
             foreach (EnemyTickHealAura aura in UnityEngine.Object.FindObjectsByType<EnemyTickHealAura>(FindObjectsSortMode.None))
             {
                 if (aura == null) continue;
@@ -813,11 +812,11 @@ namespace RainbowPotions
 
         // Fields of the heal cloud that Extend adjusts; extending only runs on
         // the host or in singleplayer.
-        private static readonly System.Reflection.FieldInfo TotalDuration =
+        private static readonly FieldInfo TotalDuration =
             AccessTools.Field(typeof(EnemyTickHealAura), "totalDuration");
-        private static readonly System.Reflection.FieldInfo DurationBonus =
+        private static readonly FieldInfo DurationBonus =
             AccessTools.Field(typeof(EnemyTickHealAura), "durationBonusApplied");
-        private static readonly System.Reflection.FieldInfo HealDelay =
+        private static readonly FieldInfo HealDelay =
             AccessTools.Field(typeof(EnemyTickHealAura), "healDelay");
 
         // a heal tick every 0.2s and enough duration to hand out the whole pool
