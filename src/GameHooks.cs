@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;

@@ -7,7 +7,6 @@ using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace RainbowPotions;
@@ -225,12 +224,11 @@ public class Plugin : BaseUnityPlugin
             // update every 2 s.
             if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object v) && v is int i && i == me) return;
 
-            Room room = PhotonNetwork.CurrentRoom;
             Hashtable props = new Hashtable();
             // The actor number is stored rather than a flag, so a stamp left by an earlier host
             // stops matching once the master changes.
             props.Add(RoomKey, me);
-            room.SetCustomProperties(props);
+            PhotonNetwork.CurrentRoom.SetCustomProperties(props);
         }
         catch (Exception e)
         {
@@ -429,7 +427,7 @@ internal static class PotionRuntime
         if (potionRef == null) return 0;
 
         List<ValuableVolume> spots = new List<ValuableVolume>();
-        int mask = (int)SemiFunc.LayerMaskGetPhysGrabObject();
+        int mask = SemiFunc.LayerMaskGetPhysGrabObject();
         foreach (ValuableVolume v in UnityEngine.Object.FindObjectsByType<ValuableVolume>(FindObjectsSortMode.None))
         {
             if (v == null || !v.isActiveAndEnabled) continue;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace RainbowPotions {
@@ -55,7 +54,7 @@ namespace RainbowPotions {
                 RoomIds.Clear();
                 try {
                     if (PhotonNetwork.CurrentRoom != null
-                        && ((RoomInfo)PhotonNetwork.CurrentRoom).CustomProperties.TryGetValue(RoomKey, out object? v)
+                        && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out object? v)
                         && v is int[] ids)
                         foreach (int i in ids) RoomIds.Add(i);
                 } catch { }
@@ -129,8 +128,7 @@ namespace RainbowPotions {
         private static int Held(ValuableSmallPotion p)
         {
             var grab = p.GetComponent<PhysGrabObject>();
-            bool grabbed = grab != null && grab.grabbed;
-            return !grabbed ? 0 : 1;
+            return grab != null && grab.grabbed ? 1 : 0;
         }
 
         private static void Publish()
@@ -141,8 +139,7 @@ namespace RainbowPotions {
                     // Sent as int[] so the client's `v is int[]` check in IsRainbow matches.
                     var arr = new int[HostIds.Count];
                     HostIds.CopyTo(arr);
-                    var room = PhotonNetwork.CurrentRoom;
-                    room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { RoomKey, arr } });
+                    PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { RoomKey, arr } });
                 }
             }
             catch (System.Exception e) { Plugin.Log.LogDebug("Rainbow list publish failed: " + e.Message); }

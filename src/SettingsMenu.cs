@@ -338,8 +338,7 @@ namespace RainbowPotions
 
         private void IntRow(ConfigEntry<int> e, string title, string desc, int min, int max)
         {
-            string txt;
-            float v = SliderRow(e.Definition.Key, title, desc, e.Value, min, max, true, out txt);
+            float v = SliderRow(e.Definition.Key, title, desc, e.Value, min, max, true, out _);
             // Typed values can be fractional or out of range, so the result is rounded and clamped
             // again: 7.6 becomes 8.
             int i = Mathf.Clamp(Mathf.RoundToInt(v), min, max);
@@ -352,8 +351,7 @@ namespace RainbowPotions
 
         private void FloatRow(ConfigEntry<float> e, string title, string desc, float min, float max)
         {
-            string txt;
-            float v = SliderRow(e.Definition.Key, title, desc, e.Value, min, max, false, out txt);
+            float v = SliderRow(e.Definition.Key, title, desc, e.Value, min, max, false, out _);
             // Kept to one decimal: 2.46 becomes 2.5. The 0.0001 tolerance keeps rounding noise
             // from causing writes.
             v = Mathf.Clamp(Mathf.Round(v * 10f) / 10f, min, max);
