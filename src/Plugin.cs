@@ -80,10 +80,9 @@ public class Plugin : BaseUnityPlugin
         RainbowPerMap = Config.Bind("Host", "Rainbow Potions Per Map", 1,
             new ConfigDescription("How many potions per map are a rainbow potion (it keeps changing color and holds several random upgrades).",
                 new AcceptableValueRange<int>(0, 5)));
-        // The upper limit of 13 matches the number of entries in RpcNames.
         RainbowUpgrades = Config.Bind("Host", "Rainbow Potion Upgrades", 3,
             new ConfigDescription("How many different random upgrades a rainbow potion gives.",
-                new AcceptableValueRange<int>(1, 13)));
+                new AcceptableValueRange<int>(1, RpcNames.Length)));
         MenuKey = Config.Bind("General", "Menu Key", KeyCode.F3,
             "Key that opens the Rainbow Potions settings menu.");
         UseShopColors = Config.Bind("Visuals", "Use Shop Upgrade Colors", true,

@@ -254,7 +254,7 @@ namespace RainbowPotions
             IntRow(Plugin.PotionsPerMap, "Potions per map", "How many potions lie on a map (max 20). Less on small maps.", 0, 20);
             IntRow(Plugin.UpgradeAmount, "Upgrade amount", "Upgrade levels a player gets per broken potion (1x - 5x).", 1, 5);
             IntRow(Plugin.RainbowPerMap, "Rainbow potions per map", "Potions that keep changing color and hold several upgrades.", 0, 5);
-            IntRow(Plugin.RainbowUpgrades, "Rainbow potion upgrades", "How many different random upgrades a rainbow potion gives.", 1, 13);
+            IntRow(Plugin.RainbowUpgrades, "Rainbow potion upgrades", "How many different random upgrades a rainbow potion gives.", 1, PotionTypes.Count);
             Toggle(Plugin.HealEnabled, "Heal on break", "Everybody standing in the heal cloud gets healed.");
             IntRow(Plugin.HealPercent, "Heal percent", "Percent of max HP that gets healed.", 0, 100);
             FloatRow(Plugin.AffectRadius, "Hit radius (m)", "Only the player it breaks on (head, body or feet) gets the upgrade.", 0.5f, 10f);

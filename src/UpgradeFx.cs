@@ -98,8 +98,8 @@ namespace RainbowPotions
                 PlayerAvatar player = pv != null ? pv.GetComponent<PlayerAvatar>() : null;
                 if (player != null)
                 {
-                    // Received counts are clamped to 1–13.
-                    Play(player, (int)data[1], Mathf.Clamp((int)data[2], 1, 13));
+                    // Received counts are clamped to 1..PotionTypes.Count.
+                    Play(player, (int)data[1], Mathf.Clamp((int)data[2], 1, PotionTypes.Count));
                 }
             }
             catch (Exception ex)
